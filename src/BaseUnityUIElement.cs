@@ -35,9 +35,8 @@ public class BaseUnityUIElement : MonoBehaviour
         // Disables the button first so it cannot be pressed while fading away.
         SetActiveRaycast(false);
 
-        // Stops by tag "fade_In", while both tweens are tagged "fade_out", so a running fade is
-        // not stopped by this call.
-        Tween.Stop(this, "fade_In");
+        // Both fades carry the tag "fade_out", so this stops whichever fade is running.
+        Tween.Stop(this, "fade_out");
 
         Tween.Value(time, 0.0f)
             .From(canvasGroup.alpha)
@@ -65,6 +64,7 @@ public class BaseUnityUIElement : MonoBehaviour
         // Activates before fading so the tween and button work from the current alpha.
         gameObject.SetActive(true);
         SetActiveRaycast(true);
+        Tween.Stop(this, "fade_out");
 
         Tween.Value(time, 0.0f)
             .From(canvasGroup.alpha)

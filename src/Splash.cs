@@ -13,8 +13,7 @@ public class Splash : MonoBehaviour
 
     IEnumerator Start()
     {
-        // The Android clip is used on every platform; the iOS clip is never assigned.
-        videoPlayer.clip = androidSplashClip;
+        videoPlayer.clip = Application.platform == RuntimePlatform.IPhonePlayer ? iosSplashClip : androidSplashClip;
         videoPlayer.Prepare();
         while (!videoPlayer.isPrepared)
         {

@@ -20,6 +20,7 @@ namespace BookStore
 		public int timeout = 60;
 		[Tooltip("Repeates on failed")]
 		public int repeatesOnFailed = 3;
+		public string timeServiceUrl = "https://time-service.example";
 
 		public Book            downloadingBook;
 
@@ -88,7 +89,7 @@ namespace BookStore
 			}
 		}
 
-		void OnApplicatuinQuit ()
+		void OnApplicationQuit ()
 		{
 			if (prefs != null) {
 				prefs.Save ();
@@ -239,7 +240,7 @@ namespace BookStore
 
 		public void GetCurrentTimestamp (Action<double> onTimestamp, Action onFail)
 		{
-			string serverUrl = "https://time-service.example";
+			string serverUrl = timeServiceUrl;
 			var www = new WWW (serverUrl + "/timestamp?t=" + DateTime.UtcNow.Ticks);
 			StartCoroutine (MakeServerRequest (www, delegate {
 				double timestamp;

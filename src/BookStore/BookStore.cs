@@ -34,6 +34,7 @@ namespace BookStore
 		public AlertPopup alertPopup;
 		
 		public bool developerMode;
+		public string developerUrl = "http://192.168.110.21:8000";
 
 		[NonSerialized] public Data data;
 		[NonSerialized] public Book currentBook;
@@ -43,7 +44,7 @@ namespace BookStore
 		public string Url {
 			get {
 				if (developerMode) {
-					return "http://192.168.110.21:8000";
+					return developerUrl;
 				} else {
 					return "https://books-backend.example";
 				}

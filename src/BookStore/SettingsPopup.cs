@@ -37,6 +37,7 @@ namespace BookStore
 
         public void RestorePurchases()
         {
+            bookStore.RestorePurchases();
         }
 
         public override void Show(System.Action onSuccess)

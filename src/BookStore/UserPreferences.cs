@@ -3,9 +3,7 @@ using System.Security.Cryptography;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using SimpleJSON;
 using BookStore.Misc;
-using BookStore.User;
 using BookStore.Single;
 
 namespace BookStore

@@ -10,8 +10,8 @@ namespace DotsAnimations
         protected float animationTime = 1f;
 
         /// <summary>
-        /// The ref is read only once: later reassignments inside Animate update this command's
-        /// copy, not the animator's field.
+        /// The ref is read only once: Animate keeps its tween in this command's copy, and Undo
+        /// stops it.
         /// </summary>
         public AnimateDotsCommand(ref Tween.Base animationTween, Image[] dots, float animationTime = 1f)
         {
@@ -27,6 +27,11 @@ namespace DotsAnimations
 
         public virtual void Undo()
         {
+            if (animationTween != null)
+            {
+                animationTween.Stop();
+                animationTween = null;
+            }
         }
 
         public abstract void Animate();
@@ -60,8 +65,7 @@ namespace DotsAnimations
 
         void OnEnable()
         {
-            // The animator's own tween field is never set by the commands, so this stop only
-            // affects a tween assigned elsewhere.
+            // The commands keep their own tweens; this stop only affects a tween assigned elsewhere.
             if (_animationTween != null)
                 _animationTween.Stop();
 
@@ -81,6 +85,9 @@ namespace DotsAnimations
 
         void OnDisable()
         {
+            _rotateDots.Undo();
+            _scaleDots.Undo();
+            _fadeDots.Undo();
             if (_animationTween != null)
             {
                 _animationTween.Stop();

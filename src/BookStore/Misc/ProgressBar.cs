@@ -18,9 +18,7 @@ namespace BookStore.Misc {
 		{
 			Tween.Stop(this);
 
-			// The second argument is the delay, so the current progress is also used as the start
-			// delay in seconds.
-			Tween.Value(time, progress)
+			Tween.Value(time, 0f)
 				.From(progress)
 				.To(to)
 				.OnUpdate(delegate (float f) {

@@ -157,6 +157,8 @@ namespace BookStore.Single
             // Single touch keeps a second finger from firing two book interactions at once.
             Input.multiTouchEnabled = false;
             Application.targetFrameRate = 60;
+            UserPreferences.instance.metricEvents.StartBookStore();
+            UserPreferences.instance.metricEvents.SendDeviceInfo();
             StartCoroutine(DelayedInit());
         }
 
@@ -164,12 +166,14 @@ namespace BookStore.Single
         {
             // Bindings are attached in Awake so the player has them before any Start runs.
             instance = this;
+            global::BookStore.BookStore.instance = this;
 
             //BIND EVENTS
             player.playerStoreBinding.onPurchaseBook += OnPurchaseBook;
             player.playerStoreBinding.onOpenUrl += OnOpenUrl;
             player.playerStoreBinding.isRated += IsRated;
             player.playerStoreBinding.onOpenSocialPage += OnOpenSocialPage;
+            player.playerStoreBinding.onRate += OnRate;
             // Plain assignment, not +=, so this replaces any earlier purchased check rather than
             // adding to it.
             player.playerStoreBinding.isBookPurchased = IsBookPurchased;

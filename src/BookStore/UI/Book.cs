@@ -121,6 +121,7 @@ namespace BookStore.UI
 
         public void OpenBook()
         {
+            UserPreferences.instance.metricEvents.BookClick(bookData);
             // Opening only clears the "new" flag; an updated label stays until IsUpdated changes.
             if (bookData.IsNew)
             {
@@ -131,6 +132,8 @@ namespace BookStore.UI
 
         public void DeleteBook()
         {
+            bookStore.assetsManager.DeleteBook(bookData);
+            UpdateDownloadProgress(false, 0f);
         }
 
         public void UpdateDownloadProgress(bool visible, float progress)
