@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Backend;
 using BookStore;
 using BookStore.Single;
@@ -31,12 +32,21 @@ namespace Tests
 		protected AppTest()
 		{
 			UnityHost.Reset();
+			NewProcess();
 			backend.AcceptReceipts = false;
-			ScenesManager.onStartSceneChange = null;
-			ScenesManager.onDinoListSceneLoaded = null;
-			ScenesManager.onMainMenuLoaded = null;
 			I2.Loc.LocalizationManager.CurrentLanguage = "English";
 			AppMetrica.reported.Clear();
+		}
+
+		/// <summary>Drops the statics a new process would not have: static events and the loaded stores.</summary>
+		static void NewProcess()
+		{
+			const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+			foreach (var type in new[] { typeof(ScenesManager), typeof(I2.Loc.LocalizationManager) })
+				foreach (var field in type.GetFields(flags))
+					if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+						field.SetValue(null, null);
+			typeof(Prefs).GetField("loadedPath", flags).SetValue(null, null);
 		}
 
 		public void Dispose()
@@ -61,7 +71,7 @@ namespace Tests
 		{
 			UnityHost.Quit();
 			UnityHost.Reset();
-			ScenesManager.onStartSceneChange = null;
+			NewProcess();
 			StartApp();
 		}
 
