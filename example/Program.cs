@@ -19,6 +19,7 @@ namespace Example
 			for (int i = 0; i + 1 < args.Length; i++) {
 				if (args[i] == "--server") server = args[++i];
 				else if (args[i] == "--data") data = args[++i];
+				else if (args[i] == "--seed") UnityEngine.Random.InitState(int.Parse(args[++i]));
 			}
 
 			Backend.BackendServer backend = null;
@@ -94,7 +95,7 @@ namespace Example
 				break;
 			case "screen":
 				foreach (var shown in UnityHost.gameObjects) {
-					if (!shown.activeInHierarchy) continue;
+					if (!shown.activeInHierarchy || shown.hideFlags != HideFlags.None) continue;
 					var text = shown.GetComponent<UnityEngine.UI.Text>();
 					Console.WriteLine("screen: " + shown.name + (text != null && !string.IsNullOrEmpty(text.text) ? " \"" + text.text + "\"" : ""));
 				}

@@ -203,6 +203,7 @@ namespace UnityEngine.Purchasing
 		{
 			if (runner == null) {
 				var go = new GameObject("StandInStore");
+				go.hideFlags = HideFlags.HideAndDontSave;
 				UnityEngine.Object.DontDestroyOnLoad(go);
 				runner = go.AddComponent<StandInStoreRunner>();
 			}

@@ -212,7 +212,13 @@ namespace UnityEngine
 
 	public static class Random
 	{
-		static readonly System.Random random = new System.Random();
+		static System.Random random = new System.Random();
+
+		/// <summary>Seeds the generator, so the same calls give the same numbers.</summary>
+		public static void InitState(int seed)
+		{
+			random = new System.Random(seed);
+		}
 
 		/// <summary>An int from min (inclusive) to max (exclusive).</summary>
 		public static int Range(int min, int max)
