@@ -31,7 +31,7 @@ namespace BookStore {
 		{
 			// The subscription is removed in OnDisable, so one handler is attached while the popup
 			// is enabled.
-			bookStore.preferences.onLanguageChange += this.OnLanguageChange;
+			UserPreferences.instance.onLanguageChange += this.OnLanguageChange;
 			OnLanguageChange();
 
 			foreach (var item in buttons) {
@@ -76,7 +76,7 @@ namespace BookStore {
 
 		private void OnDisable()
 		{
-			bookStore.preferences.onLanguageChange -= this.OnLanguageChange;
+			UserPreferences.instance.onLanguageChange -= this.OnLanguageChange;
 		}
 
 		/// <summary>
