@@ -151,6 +151,7 @@ namespace Example
 			alert.buttonText = Label("Button", alert.gameObject);
 			alert.canvasGroup = alert.fadeScreen;
 			alert.window = alert.content.gameObject.AddComponent<RectTransform>();
+			alert.content = alert.window; // the RectTransform replaced the Transform wired above
 
 			var ratePopup = Popup<RatePopup>("RatePopup", store);
 			ratePopup.views = new RateView[3];
