@@ -2,6 +2,7 @@
 // Unity scene file would hold (private [SerializeField] fields are set the way the loader sets them).
 using System.Collections;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using UnityEngine.EventSystems;
@@ -49,6 +50,13 @@ namespace Example
 			var label = Child(name, parent).AddComponent<Text>();
 			label.text = text;
 			return label;
+		}
+
+		static Button ButtonOn(string name, GameObject parent, UnityAction onClick)
+		{
+			var button = Child(name, parent).AddComponent<Button>();
+			button.onClick.AddListener(onClick);
+			return button;
 		}
 
 		static Image[] Dots(GameObject parent)
@@ -133,13 +141,16 @@ namespace Example
 			settings.sfxSlider = Child("SfxSlider", settings.gameObject).AddComponent<Slider>();
 			settings.deviceIdText = Label("DeviceId", settings.gameObject);
 			settings.congratsText = Label("Congrats", settings.gameObject);
+			settings.musicSlider.onValueChanged.AddListener(value => settings.MusicVolumeChange());
+			settings.sfxSlider.onValueChanged.AddListener(value => settings.SoundFXVolumeChange());
+			ButtonOn("RestoreButton", settings.gameObject, settings.RestorePurchases);
 
 			var connectionError = Popup<ConnectionErrorPopup>("ConnectionErrorPopup", store);
 			Label("Message", connectionError.gameObject, "No connection");
 			var exit = Popup<ExitPopup>("ExitPopup", store);
 
 			var languages = Popup<LanguagesPoup>("LanguagesPoup", store);
-			languages.buttons = new[] { LanguageButton(languages.gameObject, "en"), LanguageButton(languages.gameObject, "ru") };
+			languages.buttons = new[] { LanguageButton(languages.gameObject, "en", "English"), LanguageButton(languages.gameObject, "ru", "Russian") };
 			languages.activeSprites = new[] { new Sprite(), new Sprite() };
 			languages.passiveSprites = new[] { new Sprite(), new Sprite() };
 			languages.languageText = Label("Language", languages.gameObject);
@@ -160,19 +171,27 @@ namespace Example
 				ratePopup.views[i] = Child("RateView" + views[i], ratePopup.gameObject, false).AddComponent<RateView>();
 				ratePopup.views[i].closeEvent = "rate_close_" + views[i].ToLower();
 			}
+			var rateViews = ratePopup.views;
+			ButtonOn("YesButton", rateViews[0].gameObject, () => { ratePopup.LikeApp(true); ratePopup.SwitchView(rateViews[1]); });
+			ButtonOn("NoButton", rateViews[0].gameObject, () => { ratePopup.LikeApp(false); ratePopup.SwitchView(rateViews[2]); });
+			ButtonOn("RateStoreButton", rateViews[1].gameObject, ratePopup.Rate);
+			ButtonOn("ContactButton", rateViews[2].gameObject, ratePopup.ContactUs);
 
 			var userId = Element<UIUserID>("UIUserID");
 			userId.text = Label("UserId", userId.gameObject);
-			var priceText = Element<BaseUnityUIElement>("PriceText");
-			Label("Price", priceText.gameObject);
+			var priceText = Element<UIPriceText>("PriceText");
+			priceText.text = Label("Price", priceText.gameObject);
 			var rateButton = Element<BaseUnityUIElement>("RateButton");
 			rateButton.gameObject.AddComponent<Button>();
 			var overlay = Root("OverlaySingleBookUI");
+			ButtonOn("SettingsButton", overlay, () => settings.Show());
+			ButtonOn("LanguagesButton", overlay, () => languages.Show());
 
 			var rateManager = Root("RateManager").AddComponent<RateManager>();
 			UnityHost.SetField(rateManager, "_userPreferences", userPreferences);
 			rateManager.rateBtn = rateButton;
 			rateManager.ratePopup = ratePopup;
+			rateButton.GetComponent<Button>().onClick.AddListener(rateManager.OnRateBtnPress);
 
 			var ui = Root("UIController").AddComponent<UIController>();
 			ui.uiUserID = userId;
@@ -250,10 +269,10 @@ namespace Example
 			userId.gameObject.SetActive(true);
 		}
 
-		static LanguagesPoup.Button LanguageButton(GameObject parent, string code)
+		static LanguagesPoup.Button LanguageButton(GameObject parent, string code, string name)
 		{
-			var go = Child("Button_" + code, parent);
-			var button = go.AddComponent<Button>();
+			var button = ButtonOn("Button_" + code, parent, () => UserPreferences.instance.Language = name);
+			var go = button.gameObject;
 			button.image = go.AddComponent<Image>();
 			return new LanguagesPoup.Button { language = code, button = button, text = Label("Text", go, code), activeBorder = Child("Border", go), flag = new Sprite() };
 		}

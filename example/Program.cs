@@ -20,11 +20,12 @@ namespace Example
 				if (args[i] == "--server") server = args[++i];
 				else if (args[i] == "--data") data = args[++i];
 				else if (args[i] == "--seed") UnityEngine.Random.InitState(int.Parse(args[++i]));
+				else if (args[i] == "--platform") Application.platform = (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[++i]);
 			}
 
 			Backend.BackendServer backend = null;
 			if (server == null) {
-				backend = new Backend.BackendServer();
+				backend = new Backend.BackendServer(null, Path.Combine(data, "backend-accounts.json"));
 				backend.Start();
 				server = backend.Url;
 			}
@@ -76,9 +77,15 @@ namespace Example
 				UnityHost.Run(float.Parse(parts[1], CultureInfo.InvariantCulture));
 				break;
 			case "send":
+			case "press":
+			case "slide":
 				var go = GameObject.Find(parts[1]);
 				if (go == null)
 					Console.WriteLine("No active object " + parts[1]);
+				else if (parts[0] == "press")
+					UnityHost.Click(go);
+				else if (parts[0] == "slide")
+					go.GetComponent<UnityEngine.UI.Slider>().value = float.Parse(parts[2], CultureInfo.InvariantCulture);
 				else
 					go.SendMessage(parts[2], parts.Length > 3 ? ParseArg(parts[3]) : null);
 				break;

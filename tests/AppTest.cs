@@ -89,6 +89,18 @@ namespace Tests
 			UnityHost.Step();
 		}
 
+		/// <summary>The host's press command: a pointer click on an active object.</summary>
+		protected static void Press(string objectName) { Host("press " + objectName); }
+
+		/// <summary>The host's slide command: sets an active object's slider.</summary>
+		protected static void Slide(string objectName, string value) { Host("slide " + objectName + " " + value); }
+
+		static void Host(string command)
+		{
+			Assert.True(Find(command.Split(' ')[1]) != null, command + ": not active");
+			Example.Program.Execute(command);
+		}
+
 		protected static string[] Reported() { return AppMetrica.reported.Select(e => e.Key).ToArray(); }
 
 		/// <summary>The queued analytics events, oldest first.</summary>

@@ -90,6 +90,15 @@ namespace Tests
 			Assert.True(updated);
 			Assert.Equal("The Little Dragon", Title(Data.Parse(File.ReadAllBytes(bor))));
 			Assert.Equal(File.ReadAllText(Path.Combine(content, "data.time")), File.ReadAllText(time));
+
+			// A new time whose data.bor fails to download is not saved, so the next load asks again.
+			string server = Directory.CreateDirectory(Path.Combine(dataDir, "server")).FullName;
+			File.WriteAllText(Path.Combine(server, "data.time"), "2");
+			UnityHost.SetField(Store.assetsManager, "url", server);
+			Store.assetsManager.timeout = Store.assetsManager.repeatesOnFailed = 0;
+			Store.assetsManager.LoadData((data, network) => { });
+			Run(3.5f);
+			Assert.Equal(File.ReadAllText(Path.Combine(content, "data.time")), File.ReadAllText(time));
 		}
 
 		[Fact]

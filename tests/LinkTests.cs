@@ -89,6 +89,13 @@ namespace Tests
 			Assert.False(gate.gameObject.activeSelf);
 			Assert.Equal(1, passed);
 			Assert.Equal(0, failed);
+
+			// A passed gate drops its caller's cancel action: the next gate, closed, does not run it.
+			Send("Player", "Restore");
+			Assert.True(Until(() => gate.gameObject.activeSelf, 3f));
+			Send("ParentsGatePopup", "Hide");
+			Run(0.6f);
+			Assert.Equal(0, failed);
 		}
 	}
 }

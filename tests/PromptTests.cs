@@ -97,42 +97,41 @@ namespace Tests
 			User.prefs.Set("show_rate_button", true);
 			Editor("method=rateBtnShow");
 			Assert.True(ButtonShown);
-			Rate.OnRateBtnPress();
+			Press("RateButton");
 			Assert.True(PopupShown);
 
-			Send("RatePopup", "LikeApp", false);
+			// Yes leads to the rate view; closing there reports that view's close event.
+			Press("YesButton");
+			Assert.True(User.likeApp);
+			Assert.True(Rate.ratePopup.views[1].gameObject.activeSelf);
+			UnityHost.PressKey(KeyCode.Escape);
+			Wait(() => !PopupShown);
+
+			// Each showing starts on the first view; no leads to the contact view and hides the button.
+			Press("RateButton");
+			Press("NoButton");
 			Assert.False(User.likeApp);
 			Wait(() => !ButtonShown);
 			Editor("method=rateBtnShow");
 			Assert.False(ButtonShown);
-			Send("RatePopup", "LikeApp", true);
-			Editor("method=rateBtnShow");
-			Assert.True(ButtonShown);
-			Assert.Contains("rate_dontlikeapp", Reported());
-			Assert.Contains("rate_likeapp", Reported());
+			Press("ContactButton");
+			string body = "User ID: " + User.UserID + "\nApp name: Story Book\nApp version: " + Application.version + " (" + User.OperationSystemInfo + ")\n";
+			Assert.Equal("mailto:support@storybooks.example?subject=Story%20Book&body=" + Uri.EscapeDataString(body), UnityHost.openedUrls.Last());
+			Wait(() => !PopupShown);
 
+			User.likeApp = true;
+			Editor("method=rateBtnShow");
 			Application.platform = RuntimePlatform.Android;
-			Rate.ratePopup.SwitchView(Rate.ratePopup.views[1]);
-			Send("RatePopup", "Rate");
+			Press("RateButton");
+			Press("YesButton");
+			Press("RateStoreButton");
 			Assert.Equal("https://app.example/s/gi3ta?lang=English", UnityHost.openedUrls.Last());
 			Assert.True(Preferences.instance.RateUs);
 			Assert.True(User.isRated);
 			Wait(() => !ButtonShown && !PopupShown);
 			Editor("method=rateBtnShow");
 			Assert.False(ButtonShown);
-
-			Rate.OnRateBtnPress();
-			Rate.ratePopup.SwitchView(Rate.ratePopup.views[2]);
-			Send("RatePopup", "ContactUs");
-			string body = "User ID: " + User.UserID + "\nApp name: Story Book\nApp version: " + Application.version + " (" + User.OperationSystemInfo + ")\n";
-			Assert.Equal("mailto:support@storybooks.example?subject=Story%20Book&body=" + Uri.EscapeDataString(body), UnityHost.openedUrls.Last());
-			Wait(() => !PopupShown);
-
-			// Each showing starts on the first view, and closing reports that view's close event.
-			Rate.OnRateBtnPress();
-			Rate.ratePopup.Hide();
-			Wait(() => !PopupShown);
-			Assert.Equal(new[] { "rate_show", "rate_dontlikeapp", "rate_likeapp", "rate_rateapp", "rate_show", "rate_writeletter", "rate_show", "rate_close_like" },
+			Assert.Equal(new[] { "rate_show", "rate_likeapp", "rate_close_rate", "rate_show", "rate_dontlikeapp", "rate_writeletter", "rate_show", "rate_likeapp", "rate_rateapp" },
 				Reported().Where(e => e.StartsWith("rate_")));
 		}
 
@@ -166,6 +165,7 @@ namespace Tests
 			var price = UIController.instance.priceText;
 			Editor("method=IAPPopupShow");
 			Wait(() => price.gameObject.activeSelf && price.canvasGroup.alpha == 1f);
+			Assert.Equal("0.99 USD", Find("Price").GetComponent<UnityEngine.UI.Text>().text);
 			Editor("method=IAPPopupHide");
 			Wait(() => !price.gameObject.activeSelf);
 

@@ -114,7 +114,10 @@ namespace Tests
 			Assert.Equal(0, Printed("restore finished, ok=true"));
 			AssertBookLocked();
 
-			Store.settingsPopup.RestorePurchases();
+			Assert.True(Until(() => Store.overlaySingleBookUI.activeSelf));
+			Press("SettingsButton");
+			AnswerGate();
+			Press("RestoreButton");
 			PassGate();
 			ProcessingShownThenHidden();
 			AssertBookLocked();

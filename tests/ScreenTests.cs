@@ -25,7 +25,8 @@ namespace Tests
 		public void BackKeyClosesPopupsGoesBackThenOffersExit()
 		{
 			StartApp();
-			Store.languagesPopup.Show();
+			Wait(() => Store.overlaySingleBookUI.activeSelf);
+			Press("LanguagesButton");
 			Back();
 			Assert.Null(Store.currentPopup);
 			Wait(() => !Store.languagesPopup.gameObject.activeSelf);
@@ -46,6 +47,9 @@ namespace Tests
 
 			Back();
 			Wait(() => SceneName == "main_menu");
+			// A gate that hides itself once passed is no longer the popup the back key closes.
+			Send("Player", "OpenLink", "https://example.com/");
+			AnswerGate();
 			Back();
 			Assert.True(Store.exitPopup.gameObject.activeSelf);
 			Store.exitPopup.Quit();
@@ -59,7 +63,8 @@ namespace Tests
 			var settings = Store.settingsPopup;
 			Store.backgroundMusic.Play();
 			var music = Find("BackgroundMusic").GetComponent<AudioSource>();
-			settings.Show();
+			Wait(() => Store.overlaySingleBookUI.activeSelf);
+			Press("SettingsButton");
 			AnswerGate();
 			Assert.True(Until(() => settings.gameObject.activeSelf));
 			Assert.Equal(SystemInfo.deviceUniqueIdentifier, settings.deviceIdText.text);
@@ -67,21 +72,20 @@ namespace Tests
 			Assert.True(music.isPlaying);
 			Assert.Equal(1f, music.volume);
 
-			settings.musicSlider.value = 0.25f;
-			settings.MusicVolumeChange();
-			settings.sfxSlider.value = 0.5f;
-			settings.SoundFXVolumeChange();
+			Slide("MusicSlider", "0.25");
+			Slide("SfxSlider", "0.5");
 			Assert.Equal(0.25f, Store.preferences.MusicVolume);
 			Assert.Equal(0.5f, Store.preferences.SoundFXVolume);
 			Assert.Equal(0.25f, music.volume);
 
-			settings.Hide();
+			// The settings the gate's success showed are the popup the back key closes.
+			Back();
 			Wait(() => !settings.gameObject.activeSelf);
-			settings.musicSlider.value = settings.sfxSlider.value = 1f;
-			settings.Show();
+			Store.preferences.SoundFXVolume = 0.75f;
+			Press("SettingsButton");
 			AnswerGate();
 			Assert.Equal(0.25f, settings.musicSlider.value);
-			Assert.Equal(0.5f, settings.sfxSlider.value);
+			Assert.Equal(0.75f, settings.sfxSlider.value);
 		}
 
 		[Fact]
@@ -94,7 +98,8 @@ namespace Tests
 			Assert.Equal("ru", Store.player.locale);
 
 			Store.exitPopup.Show();
-			Store.languagesPopup.Show();
+			Wait(() => Store.overlaySingleBookUI.activeSelf);
+			Press("LanguagesButton");
 			var label = Find("LocalizeLabelFont").GetComponent<LocalizeLabelFont>();
 			var textImage = Find("LocalizeTextImage").GetComponent<LocalizeTextImage>();
 			var buttonImage = Find("LocalizeButtonImage").GetComponent<LocalizeButtonImage>();
@@ -123,6 +128,11 @@ namespace Tests
 			Wait(() => !Store.loadingScreen.gameObject.activeSelf);
 			Send("BookEditorAPIHandler", "RecieveMessage", "method=changeLocale locale=English");
 			Assert.False(Store.loadingScreen.gameObject.activeSelf);
+
+			Press("Button_ru");
+			Assert.Equal("Russian", User.Language);
+			Assert.Equal(26, label.text.fontSize);
+			Assert.Equal("Russian", languages.languageText.text);
 		}
 
 		[Fact]
@@ -132,14 +142,15 @@ namespace Tests
 			Assert.Equal(1, User.Session);
 			var reported = Reported();
 			Assert.True(System.Array.IndexOf(reported, "app/install") < System.Array.IndexOf(reported, "session"));
-			Assert.True(Until(() => !EventNames().Contains("app/install")), "the queued events were not synced");
+			// The engine's OnApplicationPause(false) at start reports the opening.
+			Assert.Equal(1, reported.Count(e => e == "open"));
+			Assert.True(Until(() => !EventNames().Contains("app/install") && !EventNames().Contains("open")), "the queued events were not synced");
 
-			UnityHost.Pause(false);
 			UnityHost.Pause(true);
 			UnityHost.Pause(false);
 			UnityHost.Pause(true);
-			Assert.Equal(new[] { "open", "pause", "resume", "pause" }, EventNames());
-			Assert.Equal(new[] { "open", "pause", "resume", "pause" }, Reported().Skip(reported.Length));
+			Assert.Equal(new[] { "pause", "resume", "pause" }, EventNames());
+			Assert.Equal(new[] { "pause", "resume", "pause" }, Reported().Skip(reported.Length));
 
 			// Away for up to 300 s is the same session; longer starts a new one.
 			var go = Find("UserPreferences");
@@ -158,7 +169,7 @@ namespace Tests
 			UnityHost.Quit();
 			Assert.Equal("close", Reported().Last());
 			Assert.Contains("close", EventNames());
-			Assert.Equal(6, User.prefsToSync.GetData().Count);
+			Assert.Equal(5, User.prefsToSync.GetData().Count);
 		}
 
 		[Fact]

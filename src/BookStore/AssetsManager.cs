@@ -144,13 +144,13 @@ namespace BookStore
 						// The catalogue is downloaded only when the server timestamp text differs
 						// from the saved one. Otherwise the local copy is used.
 						if (www.text != fileTimestamp) {
-							File.WriteAllText (plistTimePath, www.text);
 							LoadRemote (url + plistName + pathSuffix, delegate (WWW updatedWWW) {
 								if (updatedWWW.error == null) {
 									byte[] bookplistBytes = updatedWWW.bytes;
 									var data = Data.Parse (bookplistBytes);
 									if (data != null) {
 										File.WriteAllBytes (dataPath + plistName, bookplistBytes);
+										File.WriteAllText (plistTimePath, www.text);
 										// The second argument is true when the data came from the
 										// network and false when it came from local copies.
 										onUpdate (data, true);

@@ -116,6 +116,8 @@ namespace BookStore {
 			})
 			.OnComplete(delegate {
 				gameObject.SetActive(false);
+				if (SingleStore.instance != null && SingleStore.instance.currentPopup == this)
+					SingleStore.instance.currentPopup = null;
 
 				if (eventSystem != null)
 				{

@@ -77,7 +77,8 @@ namespace BookStore {
 			if (curentNumber >= 2) {
 				if (CheckResult()) {
 					// base.Hide skips the fail handling in this override and runs onSuccess after
-					// hiding.
+					// hiding; the caller's fail action is dropped, so no later gate runs it.
+					onFail = null;
 					base.Hide(onSuccess);
 					return;
 				} else {

@@ -1,5 +1,5 @@
 // Stands in for the product's backend (catalogue, covers, book zips, timestamp, account);
-// a plain stand-in on 127.0.0.1 only.
+// a plain stand-in on 127.0.0.1 only. Accounts are kept in a JSON file when one is given.
 using System;
 using System.Collections.Generic;
 using System.Formats.Cbor;
@@ -23,7 +23,7 @@ namespace Backend
         // Receipts are refused (unpaid) unless a test sets this.
         public bool AcceptReceipts;
 
-        readonly string contentDir;
+        readonly string contentDir, accountsFile;
         HttpListener listener;
         Thread loop;
 
@@ -35,15 +35,30 @@ namespace Backend
             public List<string> purchases = new List<string>();
         }
 
-        readonly object sync = new object();
-        readonly Dictionary<string, User> users = new Dictionary<string, User>();
-        readonly Dictionary<string, string> deviceUsers = new Dictionary<string, string>();
-        readonly Dictionary<string, byte[]> zips = new Dictionary<string, byte[]>();
-        int receiptCount;
+        class Accounts
+        {
+            public Dictionary<string, User> users = new Dictionary<string, User>();
+            public Dictionary<string, string> deviceUsers = new Dictionary<string, string>();
+            public int receiptCount;
+        }
 
-        public BackendServer(string contentDir = null)
+        static readonly JsonSerializerOptions fileOptions = new JsonSerializerOptions { IncludeFields = true };
+        readonly object sync = new object();
+        readonly Accounts accounts = new Accounts();
+        readonly Dictionary<string, User> users;
+        readonly Dictionary<string, string> deviceUsers;
+        readonly Dictionary<string, byte[]> zips = new Dictionary<string, byte[]>();
+
+        public BackendServer(string contentDir = null, string accountsFile = null)
         {
             this.contentDir = Path.GetFullPath(contentDir ?? Path.Combine(AppContext.BaseDirectory, "content"));
+            this.accountsFile = accountsFile;
+            if (accountsFile != null && File.Exists(accountsFile))
+            {
+                accounts = JsonSerializer.Deserialize<Accounts>(File.ReadAllText(accountsFile), fileOptions);
+            }
+            users = accounts.users;
+            deviceUsers = accounts.deviceUsers;
         }
 
         public void Start(int port = 0)
@@ -159,6 +174,7 @@ namespace Backend
                         id = Guid.NewGuid().ToString("N");
                         deviceUsers[device] = id;
                         users[id] = new User();
+                        Save();
                     }
                     answer = new JsonObject { ["user_id"] = id, ["server_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
                     SendJson(response, 200, answer);
@@ -208,15 +224,21 @@ namespace Backend
                     case "receipt":
                         string product = (string)body["product_id"];
                         if (AcceptReceipts && product != null && !user.purchases.Contains(product)) user.purchases.Add(product);
-                        answer = new JsonObject { ["accepted"] = AcceptReceipts, ["checked"] = true, ["receipt_id"] = ++receiptCount };
+                        answer = new JsonObject { ["accepted"] = AcceptReceipts, ["checked"] = true, ["receipt_id"] = ++accounts.receiptCount };
                         break;
                     default:
                         answer = null;
                         break;
                 }
+                Save();
             }
             if (answer == null) SendJson(response, 404, new JsonObject { ["error"] = "unknown request: " + action });
             else SendJson(response, 200, answer);
+        }
+
+        void Save()
+        {
+            if (accountsFile != null) File.WriteAllText(accountsFile, JsonSerializer.Serialize(accounts, fileOptions));
         }
 
         void Asset(HttpListenerRequest request, HttpListenerResponse response, string file)

@@ -1,4 +1,5 @@
 // Runs the backend stand-in alone: dotnet run --project stubs/Backend -- --port N [--content DIR]
+// [--accounts FILE] (the accounts' JSON file; accounts.json in the working directory by default)
 using System;
 using System.IO;
 using System.Threading;
@@ -10,13 +11,14 @@ namespace Backend
         static void Main(string[] args)
         {
             int port = 8080;
-            string content = null;
+            string content = null, accounts = "accounts.json";
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--port") port = int.Parse(args[++i]);
                 else if (args[i] == "--content") content = args[++i];
+                else if (args[i] == "--accounts") accounts = args[++i];
             }
-            var server = new BackendServer(content);
+            var server = new BackendServer(content, accounts);
             server.Start(port);
             Console.WriteLine(server.Url);
             var done = new ManualResetEvent(false);

@@ -280,12 +280,18 @@ namespace UnityEngine
 
 		public bool isActiveAndEnabled { get { return enableCalled; } }
 
-		/// <summary>Awake once ever, then OnEnable when enabled and active in the hierarchy.</summary>
+		/// <summary>
+		/// Awake once ever, followed by OnApplicationPause(false) as Unity sends it while a script
+		/// initializes, then OnEnable when enabled and active in the hierarchy.
+		/// </summary>
 		internal void Activate()
 		{
 			if (!awoken) {
 				awoken = true;
 				UnityHost.Send(this, "Awake");
+				var pause = this is MonoBehaviour && !destroyed ? UnityHost.FindMethod(GetType(), "OnApplicationPause", 1) : null;
+				if (pause != null)
+					UnityHost.Call(this, pause, false);
 			}
 			if (enabledFlag && !enableCalled && !destroyed && gameObject.activeInHierarchy) {
 				enableCalled = true;

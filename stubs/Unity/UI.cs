@@ -5,6 +5,24 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
 	public delegate void UnityAction();
+	public delegate void UnityAction<T0>(T0 arg0);
+
+	/// <summary>Calls its listeners in the order they were added.</summary>
+	public class UnityEvent
+	{
+		event UnityAction listeners;
+
+		public void AddListener(UnityAction call) { listeners += call; }
+		public void Invoke() { if (listeners != null) listeners(); }
+	}
+
+	public class UnityEvent<T0>
+	{
+		event UnityAction<T0> listeners;
+
+		public void AddListener(UnityAction<T0> call) { listeners += call; }
+		public void Invoke(T0 arg0) { if (listeners != null) listeners(arg0); }
+	}
 }
 
 namespace UnityEngine.EventSystems
@@ -55,6 +73,7 @@ namespace UnityEngine.EventSystems
 namespace UnityEngine.UI
 {
 	using UnityEngine.EventSystems;
+	using UnityEngine.Events;
 
 	public class Graphic : UIBehaviour
 	{
@@ -119,7 +138,17 @@ namespace UnityEngine.UI
 		public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
 	}
 
-	public class Button : Selectable { }
+	/// <summary>A click runs onClick while the button is interactable, as in Unity.</summary>
+	public class Button : Selectable, IPointerClickHandler
+	{
+		public UnityEvent onClick = new UnityEvent();
+
+		public virtual void OnPointerClick(PointerEventData eventData)
+		{
+			if (interactable)
+				onClick.Invoke();
+		}
+	}
 
 	public class Toggle : Selectable
 	{
@@ -133,7 +162,18 @@ namespace UnityEngine.UI
 		public float minValue = 0f;
 		public float maxValue = 1f;
 
-		public float value { get { return sliderValue; } set { sliderValue = Mathf.Clamp(value, minValue, maxValue); } }
+		public UnityEvent<float> onValueChanged = new UnityEvent<float>();
+
+		/// <summary>Setting a new value runs onValueChanged, as in Unity.</summary>
+		public float value {
+			get { return sliderValue; }
+			set {
+				float old = sliderValue;
+				sliderValue = Mathf.Clamp(value, minValue, maxValue);
+				if (sliderValue != old)
+					onValueChanged.Invoke(sliderValue);
+			}
+		}
 	}
 
 	/// <summary>The host sets isFocused for a field the user is typing in.</summary>
