@@ -45,8 +45,6 @@ namespace Backend
         static readonly JsonSerializerOptions fileOptions = new JsonSerializerOptions { IncludeFields = true };
         readonly object sync = new object();
         readonly Accounts accounts = new Accounts();
-        readonly Dictionary<string, User> users;
-        readonly Dictionary<string, string> deviceUsers;
         readonly Dictionary<string, byte[]> zips = new Dictionary<string, byte[]>();
 
         public BackendServer(string contentDir = null, string accountsFile = null)
@@ -57,8 +55,6 @@ namespace Backend
             {
                 accounts = JsonSerializer.Deserialize<Accounts>(File.ReadAllText(accountsFile), fileOptions);
             }
-            users = accounts.users;
-            deviceUsers = accounts.deviceUsers;
         }
 
         public void Start(int port = 0)
@@ -169,11 +165,11 @@ namespace Backend
                 {
                     string device = (string)body["device_id"] ?? "";
                     string id;
-                    if (!deviceUsers.TryGetValue(device, out id))
+                    if (!accounts.deviceUsers.TryGetValue(device, out id))
                     {
                         id = Guid.NewGuid().ToString("N");
-                        deviceUsers[device] = id;
-                        users[id] = new User();
+                        accounts.deviceUsers[device] = id;
+                        accounts.users[id] = new User();
                         Save();
                     }
                     answer = new JsonObject { ["user_id"] = id, ["server_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
@@ -182,7 +178,7 @@ namespace Backend
                 }
                 User user;
                 string userId = body["user_id"] == null ? "" : body["user_id"].ToString();
-                if (!users.TryGetValue(userId, out user))
+                if (!accounts.users.TryGetValue(userId, out user))
                 {
                     SendJson(response, 404, new JsonObject { ["error"] = "unknown user_id: " + userId });
                     return;
