@@ -84,9 +84,11 @@ public class BookEditorAPIHandler : MonoBehaviour {
 		string[] splitedChunks = cleanMessage.Split(' ');
 		string[] chunks;
 		foreach (string chunk in splitedChunks) {
-			// A chunk with no '=' leaves chunks with one element, so chunks[1] throws; a repeated
-			// key makes args.Add throw.
+			// A chunk with no '=' (an empty message too) is skipped; a repeated key makes args.Add
+			// throw.
 			chunks = chunk.Split('=');
+			if (chunks.Length < 2)
+				continue;
 			if (chunks[0].Equals("method"))
 				method = chunks[1];
 			else {

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Formats.Cbor;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using BookStore;
@@ -91,13 +92,13 @@ namespace Tests
 			Assert.Equal("The Little Dragon", Title(Data.Parse(File.ReadAllBytes(bor))));
 			Assert.Equal(File.ReadAllText(Path.Combine(content, "data.time")), File.ReadAllText(time));
 
-			// A new time whose data.bor fails to download is not saved, so the next load asks again.
+			// A new time whose data.bor fails to download is not saved, so the next load asks again;
+			// the failure is seen without waiting out the timeout, and the local copy is read.
 			string server = Directory.CreateDirectory(Path.Combine(dataDir, "server")).FullName;
 			File.WriteAllText(Path.Combine(server, "data.time"), "2");
 			UnityHost.SetField(Store.assetsManager, "url", server);
-			Store.assetsManager.timeout = Store.assetsManager.repeatesOnFailed = 0;
-			Store.assetsManager.LoadData((data, network) => { });
-			Run(3.5f);
+			Assert.Equal("The Little Dragon", Title(LoadData(out updated)));
+			Assert.False(updated);
 			Assert.Equal(File.ReadAllText(Path.Combine(content, "data.time")), File.ReadAllText(time));
 		}
 
@@ -123,6 +124,23 @@ namespace Tests
 			Assert.Equal("com.example.single.book", Store.data.inApps["single.book"].iosId);
 			Assert.Null(Data.Parse(new byte[] { 0xff, 1, 2 }));
 			Assert.Null(Data.Parse(Cbor(new Hashtable { { "books", new object[0] } })));
+			Assert.Null(Data.Parse(Catalogue("Local")).CurrentLanguageData);
+
+			// A book with an expiry moves to index 2 of the first category, or to its end when that
+			// is shorter; before any language is loaded, only its flags are kept.
+			var expiring = new ArrayList { new Hashtable { { "key", "tale" }, { "expires_at", 5 } }, new Hashtable { { "key", "single" }, { "expires_at", 6 } } };
+			new Data().UpdateBooksData(expiring);
+			Store.data.UpdateBooksData(expiring);
+			Assert.Equal(new[] { "gone", "tale", "single" }, Store.data.CurrentLanguageData.categories[0].booksID);
+			Assert.Equal(5, User.bookPrefs.Get<int>("expires-at-tale"));
+
+			// With no local copy, the bundled catalogue in the streaming folder is read.
+			string bundled = Directory.CreateDirectory(Path.Combine(dataDir, "bundled")).FullName;
+			File.WriteAllBytes(Path.Combine(bundled, "data.bor"), Catalogue("Bundled"));
+			File.Delete(Path.Combine(dataDir, "data.bor"));
+			UnityHost.SetField(Store.assetsManager, "streamingPath", bundled);
+			bool updated;
+			Assert.Equal("Bundled", Title(LoadData(out updated)));
 
 			Run(1.5f);
 			Assert.False(Store.overlaySingleBookUI.activeSelf);
@@ -159,7 +177,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void DownloadBookResumesPartialZipUnzipsAndFullQueueFails()
+		public void DownloadBookResumesPartialZipUnzipsCancelsAndFullQueueFails()
 		{
 			StartApp();
 			var assets = Store.assetsManager;
@@ -189,6 +207,22 @@ namespace Tests
 			Assert.True(book.IsLowQuality);
 			Assert.Equal(1f, progress.Last());
 			Assert.Equal(progress.OrderBy(p => p), progress);
+
+			// A cancel while the zip is unzipped ends the download as canceled; the book is not moved in.
+			using (var archive = ZipFile.Open(path + ".zip", ZipArchiveMode.Create))
+			using (var entry = archive.CreateEntry("pages.bin").Open())
+				entry.Write(new byte[64 << 20], 0, 64 << 20);
+			Prefs.Load("assets").Set("downloading-version-second", book.version);
+			Book canceled = null;
+			done = null;
+			assets.DownloadBook(book, "/books/second-", (b, p) => { }, b => done = b, (b, e) => error = e, b => canceled = b, out cancel);
+			Assert.True(Until(() => Directory.Exists(path + "-tmp"), 10f));
+			cancel();
+			Assert.True(Until(() => canceled != null || done != null, 10f));
+			Assert.Same(book, canceled);
+			Assert.False(Directory.Exists(path));
+			Assert.False(assets.IsDownloadingBook());
+			Assert.True(Until(() => !File.Exists(path + ".zip"), 10f));
 
 			assets.DownloadsInProgress = 10;
 			assets.DownloadBook(book, "/books/second-", (b, p) => { }, b => done = null, (b, e) => error = e, b => { }, out cancel);

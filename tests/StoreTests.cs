@@ -213,6 +213,15 @@ namespace Tests
 			Assert.Same(book, Store.currentBook);
 			Assert.False(Store.storeCanvas.gameObject.activeSelf);
 			Assert.True(Until(() => !music.isPlaying, 2f));
+
+			// A Show during the fade-out fades the loading screen back in and keeps input off.
+			Store.loadingScreen.Show();
+			Store.loadingScreen.Hide();
+			Run(0.1f);
+			Store.loadingScreen.Show();
+			Run(0.5f);
+			Assert.True(Store.loadingScreen.gameObject.activeSelf);
+			Assert.Null(UnityEngine.EventSystems.EventSystem.current);
 		}
 	}
 }

@@ -32,9 +32,11 @@ namespace BookStore {
 		{
 			Hide(delegate {
 				if (onButtonClick != null) {
-					onButtonClick();
-					// Cleared after the call so a repeated press cannot run it twice.
+					// Cleared before the call so a repeated press cannot run it twice, and a callback
+					// that shows this popup again keeps its new action.
+					var action = onButtonClick;
 					onButtonClick = null;
+					action();
 				}
 			});
 		}

@@ -116,7 +116,10 @@ namespace BookStore
 
 		IEnumerator LinkStreamingFolder (Action<Data, bool> onUpdate)
 		{
-			string filePath = "jar:file://" + Application.dataPath + "!/assets/data.bor";
+			// The bundled copy sits inside the apk on Android and in the plain streaming folder elsewhere.
+			string filePath = Application.platform == RuntimePlatform.Android
+				? "jar:file://" + Application.dataPath + "!/assets/data.bor"
+				: "file://" + streamingPath + "/data.bor";
 			var loader = new WWW (filePath);
 			yield return loader;
 			if (!string.IsNullOrEmpty (loader.error)) {
@@ -157,6 +160,8 @@ namespace BookStore
 									} else {
 										onUpdate (null, true);
 									}
+								} else {
+									LoadLocalData (onUpdate);
 								}
 							});
 						} else {
@@ -329,7 +334,9 @@ namespace BookStore
 					onComplete (www);
 					break;
 				}
-				if (timer > timeout) {
+				// A request that has already failed is retried at once instead of waiting out the
+				// timeout.
+				if (timer > timeout || (www.isDone && www.error != null)) {
 					NDebug.Log ("Timeout");
 					www.Dispose ();
 					www = new WWW (path);
@@ -462,7 +469,9 @@ namespace BookStore
 			}
 			DownloadZip (url + token + platform + "-" +  UserPreferences.instance.Language + lowres + ".zip", bookPath, delegate(float progress) {
 				prefs.Set (downloadingKey + "-progress", progress);
-				onProgress (bookData, progress);
+				if (onProgress != null) {
+					onProgress (bookData, progress);
+				}
 				}, delegate {
 					prefs.DeleteKey (downloadingKey);
 					bookData.DownloadedVersion = bookData.version;
@@ -533,7 +542,6 @@ namespace BookStore
 			bool done = false;
 			bool failed = false;
 			bool cancel = false;
-			bool canceled = false;
 			ZipUtil.Prepare();
 			// Unzipping runs off the main thread. The coroutine only polls the flags that the
 			// worker sets.
@@ -564,7 +572,7 @@ namespace BookStore
 			while (!done) {
 				yield return new WaitForEndOfFrame ();
 				if (mutableParams.Get<bool> ("cancel")) cancel = true;
-				if (canceled) {
+				if (cancel) {
 					onCancel ();
 					yield break;
 				}
@@ -657,6 +665,7 @@ namespace BookStore
 
 						writer.Write (www.bytes);
 						index += www.bytes.Length;
+						www.Dispose ();
 					}
 				}
 			}

@@ -462,6 +462,10 @@ namespace BookStore
                 AndroidJavaObject contentResolver = currentActivity.Call<AndroidJavaObject>("getContentResolver");
                 AndroidJavaClass secure = new AndroidJavaClass("android.provider.Settings$Secure");
                 android_id = secure.CallStatic<string>("getString", contentResolver, "android_id");
+                secure.Dispose();
+                contentResolver.Dispose();
+                currentActivity.Dispose();
+                up.Dispose();
 
                 cuid = android_id;
             }

@@ -66,7 +66,11 @@ namespace BookStore.Misc {
 					_visibleCounter--;
 				}
 			} else if (gameObject.activeSelf) {
-				// The counter drops and input comes back only when the fade-out completes.
+				// The counter drops at once, so a Show during the fade-out fades the screen back in;
+				// input comes back only when the fade-out completes.
+				if (_visibleCounter > 0) {
+					_visibleCounter--;
+				}
 				FadeCanvas(0f, null, time, delay);
 			}
 		}

@@ -78,8 +78,8 @@ namespace BookStore.Structure
 		}
 
 		/// <summary>
-		/// Stores per-book server flags in preferences. Books with an expiry are moved to the front
-		/// of the first category, starting at index 2.
+		/// Stores per-book server flags in preferences. Once the current language is loaded, books
+		/// with an expiry are moved to the front of the first category, starting at index 2.
 		/// </summary>
 		public void UpdateBooksData (ArrayList dataList) {
 			if (dataList == null || dataList.Count == 0)
@@ -121,13 +121,13 @@ namespace BookStore.Structure
 			}
 
 			var n = newBooksFirst.Count;
-			if (n > 0) {
+			if (n > 0 && CurrentLanguageData != null) {
 				var currentBooksID = CurrentLanguageData.categories[0].booksID.ToList();
 
 				for (var i = 0; i < n; i++) {
 					currentBooksID.Remove(newBooksFirst[i]);
-					// Insert throws if the first category has fewer than 2 + i books.
-					currentBooksID.Insert(2 + i, newBooksFirst[i]);
+					// A first category with fewer than 2 + i books takes the book at its end.
+					currentBooksID.Insert(Mathf.Min(2 + i, currentBooksID.Count), newBooksFirst[i]);
 				}
 				CurrentLanguageData.categories[0].booksID = currentBooksID.ToArray();
 
@@ -150,7 +150,7 @@ namespace BookStore.Structure
 		public Language CurrentLanguageData {
 			get {
 				// Returns null until LanguageSuffix names a loaded language.
-				if (languages == null || !languages.ContainsKey(LanguageSuffix)) {
+				if (languages == null || LanguageSuffix == null || !languages.ContainsKey(LanguageSuffix)) {
 					return null;
 				}
 				

@@ -53,8 +53,8 @@ namespace BookStore.UI
                 // about 50.
                 float diff = (targetCoins - currentCoins) * Mathf.Clamp01(Time.deltaTime * 5.0f);
                 // Each step is at least 1 so the counter always reaches the target, and at most
-                // 1000 per frame.
-                currentCoins += Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(diff)), 1, 1000) * (int)Mathf.Sign(diff);
+                // 1000 per frame; the direction comes from the gap, which a zero deltaTime keeps.
+                currentCoins += Mathf.Clamp(Mathf.RoundToInt(Mathf.Abs(diff)), 1, 1000) * System.Math.Sign(targetCoins - currentCoins);
                 CoinsCount = currentCoins;
             }
         }
