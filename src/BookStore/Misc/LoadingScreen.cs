@@ -94,10 +94,6 @@ namespace BookStore.Misc {
 							_eventSystem.enabled = true;
 							_eventSystem = null;
 						}
-
-						if (_visibleCounter > 0) {
-							_visibleCounter--;
-						}
 					}
 
 					if (onComplete != null)
