@@ -16,21 +16,17 @@ public class BaseUnityUIElement : MonoBehaviour
         Hide(0.5f);
     }
 
-    /// <summary>
-    /// Names are swapped: Show calls FadeOut, which fades to alpha 1, and Hide calls FadeIn, which
-    /// fades to 0.
-    /// </summary>
-    public virtual void Show(float fadeOutTime = 0.5f, Action onComplete = null)
-    {
-        FadeOut(fadeOutTime, onComplete);
-    }
-
-    public virtual void Hide(float fadeInTime = 0.5f, Action onComplete = null)
+    public virtual void Show(float fadeInTime = 0.5f, Action onComplete = null)
     {
         FadeIn(fadeInTime, onComplete);
     }
 
-    void FadeIn(float time = 0.5f, Action onComplete = null)
+    public virtual void Hide(float fadeOutTime = 0.5f, Action onComplete = null)
+    {
+        FadeOut(fadeOutTime, onComplete);
+    }
+
+    void FadeOut(float time = 0.5f, Action onComplete = null)
     {
         // Disables the button first so it cannot be pressed while fading away.
         SetActiveRaycast(false);
@@ -59,7 +55,7 @@ public class BaseUnityUIElement : MonoBehaviour
             .Start();
     }
 
-    void FadeOut(float time = 0.5f, Action onComplete = null)
+    void FadeIn(float time = 0.5f, Action onComplete = null)
     {
         // Activates before fading so the tween and button work from the current alpha.
         gameObject.SetActive(true);

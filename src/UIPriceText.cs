@@ -9,9 +9,9 @@ public class UIPriceText : BaseUnityUIElement
 {
     public Text text;
 
-    public override void Show(float fadeOutTime = 0.5f, Action onComplete = null)
+    public override void Show(float fadeInTime = 0.5f, Action onComplete = null)
     {
         text.text = BookStore.Billing.instance.GetPrice();
-        base.Show(fadeOutTime, onComplete);
+        base.Show(fadeInTime, onComplete);
     }
 }
