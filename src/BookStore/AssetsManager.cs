@@ -105,12 +105,12 @@ namespace BookStore
 
 		void LoadLocalData (Action<Data, bool> onUpdate)
 		{
-			string plistPath = dataPath + "/data.bor";
-			if (!File.Exists (plistPath)) {
+			string dataFilePath = dataPath + "/data.bor";
+			if (!File.Exists (dataFilePath)) {
 				StartCoroutine (LinkStreamingFolder (onUpdate));
 			} else {
-				byte[] plistBytes = File.ReadAllBytes (plistPath);
-				onUpdate (Data.Parse (plistBytes), false);
+				byte[] dataBytes = File.ReadAllBytes (dataFilePath);
+				onUpdate (Data.Parse (dataBytes), false);
 			}
 		}
 
@@ -131,29 +131,29 @@ namespace BookStore
 
         public void LoadData(Action<Data, bool> onUpdate)
         {
-			string plistName = "/data.bor";
-			string plistTimeName = "/data.time";
-			string plistTimePath = dataPath + plistTimeName;
+			string dataName = "/data.bor";
+			string timeName = "/data.time";
+			string timePath = dataPath + timeName;
 
 			// The tick suffix makes each URL unique so HTTP caches are bypassed.
 			string pathSuffix = "?t=" + DateTime.UtcNow.Ticks;
 			if (Misc.Misc.InternetAvailable ()) {
-				LoadRemote (url + plistTimeName + pathSuffix, delegate (WWW www) {
+				LoadRemote (url + timeName + pathSuffix, delegate (WWW www) {
 					if (www.isDone && www.error == null) {
 						string fileTimestamp = null;
-						if (File.Exists (plistTimePath)) {
-							fileTimestamp = File.ReadAllText (plistTimePath);
+						if (File.Exists (timePath)) {
+							fileTimestamp = File.ReadAllText (timePath);
 						}
 						// The catalogue is downloaded only when the server timestamp text differs
 						// from the saved one. Otherwise the local copy is used.
 						if (www.text != fileTimestamp) {
-							LoadRemote (url + plistName + pathSuffix, delegate (WWW updatedWWW) {
+							LoadRemote (url + dataName + pathSuffix, delegate (WWW updatedWWW) {
 								if (updatedWWW.error == null) {
-									byte[] bookplistBytes = updatedWWW.bytes;
-									var data = Data.Parse (bookplistBytes);
+									byte[] dataBytes = updatedWWW.bytes;
+									var data = Data.Parse (dataBytes);
 									if (data != null) {
-										File.WriteAllBytes (dataPath + plistName, bookplistBytes);
-										File.WriteAllText (plistTimePath, www.text);
+										File.WriteAllBytes (dataPath + dataName, dataBytes);
+										File.WriteAllText (timePath, www.text);
 										// The second argument is true when the data came from the
 										// network and false when it came from local copies.
 										onUpdate (data, true);
@@ -265,28 +265,28 @@ namespace BookStore
 
 		string EscapeURL (string url)
 		{
-			char[] chArray = new char[url.Length * 3];
-			int num = 0;
+			char[] escaped = new char[url.Length * 3];
+			int length = 0;
 			foreach (char ch in url) {
 				if (((ch > '@') && (ch < '[')) || ((((ch > '`') && (ch < '{')) || ((ch >= '0') && (ch <= '9'))) || ((((ch > '&') && (ch < '/')) || (ch == '_')) || (((ch == '\x007f') || (ch == '!')) || (ch == '"'))))) {
-					chArray[num++] = ch;
+					escaped[length++] = ch;
 				} else if (ch == ' ') {
-					chArray[num++] = '+';
+					escaped[length++] = '+';
 				} else {
-					int num2 = ch >> 4;
-					int num3 = ch & '\x000f';
-					if (num2 > 9) {
-						num2 += 7;
+					int high = ch >> 4;
+					int low = ch & '\x000f';
+					if (high > 9) {
+						high += 7;
 					}
-					if (num3 > 9) {
-						num3 += 7;
+					if (low > 9) {
+						low += 7;
 					}
-					chArray[num++] = '%';
-					chArray[num++] = (char) (0x30 + num2);
-					chArray[num++] = (char) (0x30 + num3);
+					escaped[length++] = '%';
+					escaped[length++] = (char) (0x30 + high);
+					escaped[length++] = (char) (0x30 + low);
 				}
 			}
-			return new string (chArray, 0, num);
+			return new string (escaped, 0, length);
 		}
 
 		int activeLoadingCount;
@@ -355,8 +355,7 @@ namespace BookStore
 		public bool IsBookNeedToUpdate (Book bookData)
 		{
 			if (bookData == null) return false;
-			var needUpdate = bookData.DownloadedVersion != bookData.version && (Directory.Exists (GetBookPath (bookData)) || HasBookStreamingAssetsData (bookData));
-			return needUpdate;
+			return bookData.DownloadedVersion != bookData.version && (Directory.Exists (GetBookPath (bookData)) || HasBookStreamingAssetsData (bookData));
 		}
 
 		public bool HasDownloadedContent (Book bookData)
@@ -610,8 +609,7 @@ namespace BookStore
 
 		IEnumerator DownloadCoroutine (string url, string file, Action<float> onProgress, Action onComplete, Action onFail, Action onCancel, Hashtable mutableParams)
 		{
-			string s = url;
-			var www = new WWW (s, (byte[])null, new Dictionary<string, string>{{ "Range", "bytes=0-2048" }});
+			var www = new WWW (url, null, new Dictionary<string, string>{{ "Range", "bytes=0-2048" }});
 			yield return www;
 			if (www.error != null) {
 				NDebug.Log (url);
@@ -639,8 +637,7 @@ namespace BookStore
 					while (index < size) {
 						// Chunks are 1 MiB each. For size 2500000 they start at 0, 1048576 and
 						// 2097152, and the last one holds 402848 bytes.
-						var url2 = url + "?index=" + index;
-						www = new WWW (url2, (byte[])null, new Dictionary<string, string>{
+						www = new WWW (url + "?index=" + index, null, new Dictionary<string, string>{
 							{ "Range", "bytes=" + index + "-" + (index + 1048576L - 1L) }
 						});
 						while (!www.isDone) {
@@ -653,7 +650,7 @@ namespace BookStore
                                 // Overall fraction is (chunk start + chunk progress × chunk
                                 // length) / size. For example, 0.25 through the last chunk gives
                                 // (2097152 + 100712) / 2500000 ≈ 0.879.
-                                onProgress((index + www.progress * Mathf.Min(1048576f, (float)(size - index))) / size);
+                                onProgress((index + www.progress * Mathf.Min(1048576f, size - index)) / size);
                             }
                         }
 

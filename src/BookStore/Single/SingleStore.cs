@@ -458,10 +458,10 @@ namespace BookStore.Single
         }
 
         /// <summary>
-        /// Despite the parameter name this takes a URL scheme and asks the Java helper whether it
-        /// can be opened; non-Android always gives false.
+        /// Asks the Java helper whether the URL scheme can be opened; non-Android always gives
+        /// false.
         /// </summary>
-        public static bool isAppInstalled(string bundleId)
+        public static bool isAppInstalled(string urlScheme)
         {
             bool ret = false;
             if (Application.platform == RuntimePlatform.Android)
@@ -473,7 +473,7 @@ namespace BookStore.Single
                         using (AndroidJavaObject ca = up.GetStatic<AndroidJavaObject>("currentActivity"))
                         {
                             AndroidJavaClass fl = new AndroidJavaClass("com.alsanix.misc.Misc");
-                            ret = fl.CallStatic<bool>("canOpenURL", ca, bundleId);
+                            ret = fl.CallStatic<bool>("canOpenURL", ca, urlScheme);
                         }
                     }
                 }
@@ -749,10 +749,6 @@ namespace BookStore.Single
         void Purchase(string id)
         {
             NDebug.Log("Purchasing:" + id);
-
-            Hashtable book_iapID = new Hashtable();
-            book_iapID.AddValue("book", currentBook.key);
-            book_iapID.AddValue("inapp_id", id);
 
             billing.Purchase(id, () =>
                 {

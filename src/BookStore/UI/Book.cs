@@ -95,13 +95,13 @@ namespace BookStore.UI
 
             // The cover path is "/covers/" + key + retina suffix + ".jpg", loaded with the book's
             // version.
-            bookStore.assetsManager.Load("/covers/" + bookData.key + bookStore.retinaSuffix + ".jpg", bookData.version, www=>
+            bookStore.assetsManager.Load("/covers/" + bookData.key + bookStore.retinaSuffix + ".jpg", bookData.version, texture=>
             {
                 // The load ends later, so a destroyed object or a failed load leaves the title
                 // text showing.
-                if ( (!destroyed) && (www != null) )
+                if ( (!destroyed) && (texture != null) )
                 {
-                    coverImage.texture = www;
+                    coverImage.texture = texture;
                     titleText.gameObject.SetActive(false);
                 }
             }, false);

@@ -24,10 +24,10 @@ namespace BookStore.UI
             searchField.text = searchField.text.ToUpper();
         }
 
-        public void OnFocusChanged(bool force)
+        public void OnFocusChanged(bool focused)
         {
             // Stays active while the field holds text, even with no focus.
-            var active = force || !string.IsNullOrEmpty(searchField.text);
+            var active = focused || !string.IsNullOrEmpty(searchField.text);
             activeImage.gameObject.SetActive(active);
             passiveImage.gameObject.SetActive(!active);
         }
