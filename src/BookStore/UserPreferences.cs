@@ -439,7 +439,7 @@ namespace BookStore
             prefsToSync.Set(Guid.NewGuid().ToString(), data);
 
             NDebug.Log("Sending Event: " + eventName + " / " + JSON.JsonEncode( data ));
-            AppMetrica.Instance.ReportEvent(eventName, (Dictionary<string, object>)data.ToDictionary());
+            AppMetrica.Instance.ReportEvent(eventName, data.ToDictionary());
         }
 
         #endregion

@@ -29,7 +29,7 @@ namespace BookStore.Misc
                 {
                     // Each dot is shifted by i/n of a cycle, so with 4 dots they peak a quarter
                     // cycle apart, giving a wave.
-                    float alpha = Mathf.Cos((f + ((float)i / (float)dots.Length)) * Mathf.PI * 2f) / 2f + 0.5f;
+                    float alpha = Mathf.Cos((f + ((float)i / dots.Length)) * Mathf.PI * 2f) / 2f + 0.5f;
 
                     var color = dots[i].color;
                     // alpha runs 0..1 and is mapped into minAlpha..maxAplha.
