@@ -72,9 +72,8 @@ namespace BookStore {
 
 			RefreshText();
 
-			// With DIGIT_COUNT 3 the third press (index 2) checks the answer; a wrong answer deals
-			// three new digits.
-			if (curentNumber >= 2) {
+			// The last press checks the answer; a wrong answer deals new digits.
+			if (curentNumber >= DIGIT_COUNT - 1) {
 				if (CheckResult()) {
 					// base.Hide skips the fail handling in this override and runs onSuccess after
 					// hiding; the caller's fail action is dropped, so no later gate runs it.
