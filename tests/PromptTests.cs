@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Rate prompts (job 8) and the book editor's messages (job 9).</summary>
+	/// <summary>Rate prompts and the book editor's messages.</summary>
 	public class PromptTests : AppTest
 	{
 		static RateManager Rate { get { return RateManager.instance; } }

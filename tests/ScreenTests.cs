@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Back key, settings, languages, sessions and analytics, popups and screens (jobs 10-13, 19).</summary>
+	/// <summary>Back key, settings, languages, sessions and analytics, popups and screens.</summary>
 	public class ScreenTests : AppTest
 	{
 		static string SceneName { get { return (string)Store.player.GetCurrentScene().data["name"]; } }

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>The slips mended in place: the splash clip, the assets store on quit and the loading widgets.</summary>
-	public class MendTests : AppTest
+	/// <summary>The splash clip, the assets store on quit and the loading widgets.</summary>
+	public class WidgetTests : AppTest
 	{
 		[Fact]
 		public void SplashPlaysTheIosClipOnIPhone()
