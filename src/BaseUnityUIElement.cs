@@ -31,8 +31,8 @@ public class BaseUnityUIElement : MonoBehaviour
         // Disables the button first so it cannot be pressed while fading away.
         SetActiveRaycast(false);
 
-        // Both fades carry the tag "fade_out", so this stops whichever fade is running.
-        Tween.Stop(this, "fade_out");
+        // Both fades carry the tag "fade", so this stops whichever fade is running.
+        Tween.Stop(this, "fade");
 
         Tween.Value(time, 0.0f)
             .From(canvasGroup.alpha)
@@ -51,7 +51,7 @@ public class BaseUnityUIElement : MonoBehaviour
                     onComplete();
             })
             .Target(this)
-            .Tags("fade_out")
+            .Tags("fade")
             .Start();
     }
 
@@ -60,7 +60,7 @@ public class BaseUnityUIElement : MonoBehaviour
         // Activates before fading so the tween and button work from the current alpha.
         gameObject.SetActive(true);
         SetActiveRaycast(true);
-        Tween.Stop(this, "fade_out");
+        Tween.Stop(this, "fade");
 
         Tween.Value(time, 0.0f)
             .From(canvasGroup.alpha)
@@ -75,7 +75,7 @@ public class BaseUnityUIElement : MonoBehaviour
                     onComplete();
             })
             .Target(this)
-            .Tags("fade_out")
+            .Tags("fade")
             .Start();
     }
 
